@@ -173,7 +173,7 @@ public class Wizard : Form {
                     Directory.Delete(stage); stage=null;
                 } else {
                     string zip=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"MU-BELLAREN-Cliente-Limpio.zip");
-                    if (!File.Exists(zip)) { cache=Path.Combine(Path.GetTempPath(),"bellaren-"+Guid.NewGuid().ToString("N")+".zip"); await Package.Download("https://downloads.example/MU-BELLAREN-Cliente-Limpio.zip",cache,token.Token,report,long.MaxValue); zip=cache; }
+                    if (!File.Exists(zip)) { cache=Path.Combine(Path.GetTempPath(),"bellaren-"+Guid.NewGuid().ToString("N")+".zip"); await Package.Download(Package.Server+Path.GetFileName(zip),cache,token.Token,report,long.MaxValue); zip=cache; }
                     // The archive is hashed whether it came bundled or was downloaded, and
                     // anything that does not match is rejected before extraction starts.
                     if (Package.Digest(zip,token.Token,report)!="600f42e8f48f85fa66c28d1a0833ed36f06af495986e443a848d2407b0e0d4f7") throw new InvalidDataException("El ZIP está incompleto o no corresponde a esta versión. Vuelve a descargarlo.");
