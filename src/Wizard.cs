@@ -31,7 +31,7 @@ public class Wizard : Form {
         b.Font=new Font("Segoe UI",(text=="Instalar"?14:9)*SkinScale,FontStyle.Regular,GraphicsUnit.Pixel);
     }
     protected override void OnPaintBackground(PaintEventArgs e) {
-        InstallerSkin.Paint(e.Graphics, ClientRectangle, new Rectangle(0,0,530,348));
+        InstallerSkin.Paint(e.Graphics, ClientRectangle, new Rectangle(0,0,InstallerSkin.Width,InstallerSkin.Height));
     }
     void Caption(Graphics g, string t, float size, Color color, int x, int y, int w, int h, FontStyle style=FontStyle.Regular) {
         using (Font f=new Font("Segoe UI",size*SkinScale,style,GraphicsUnit.Pixel))
@@ -62,8 +62,8 @@ public class Wizard : Form {
         // The 530x348 design is scaled to fit 92% of the working area, capped at 2x. For example,
         // on a 1920x1040 area the height term gives 1040/348*.92 ≈ 2.75, so the scale is capped at
         // 2.
-        SkinScale=Math.Min(2f,Math.Min(area.Width/530f*.92f,area.Height/348f*.92f));
-        Text="Instalar MU BELLAREN"; ClientSize=new Size((int)(530*SkinScale),(int)(348*SkinScale)); FormBorderStyle=FormBorderStyle.None; MaximizeBox=false;
+        SkinScale=Math.Min(2f,Math.Min(area.Width/(float)InstallerSkin.Width*.92f,area.Height/(float)InstallerSkin.Height*.92f));
+        Text="Instalar MU BELLAREN"; ClientSize=new Size((int)(InstallerSkin.Width*SkinScale),(int)(InstallerSkin.Height*SkinScale)); FormBorderStyle=FormBorderStyle.None; MaximizeBox=false;
         StartPosition=FormStartPosition.CenterScreen; BackColor=Color.FromArgb(3,12,28); ForeColor=Color.White;
         Font=new Font("Segoe UI",9*SkinScale,FontStyle.Regular,GraphicsUnit.Pixel); AutoScaleMode=AutoScaleMode.None; DoubleBuffered=true;
         Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath);
