@@ -3,8 +3,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics;
-using System.IO.Compression;
-using System.Net.Http;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
