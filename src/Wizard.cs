@@ -150,8 +150,8 @@ public class Wizard : Form {
         busy=true; desktop.Enabled=browse.Enabled=folder.Enabled=install.Enabled=false; cancel.Text="Cancelar"; token=new CancellationTokenSource();
         // Progress is created here on the UI thread, so its callback runs there and can touch bar
         // and status safely. Values are clamped to 0..100.
-        var progress=new Progress<Tuple<int,string>>(p=>{ bar.Value=Math.Max(0,Math.Min(100,p.Item1)); status.Text=p.Item2; });
-        Action<int,string> report=delegate(int n,string s) { ((IProgress<Tuple<int,string>>)progress).Report(Tuple.Create(n,s)); };
+        IProgress<Tuple<int,string>> progress=new Progress<Tuple<int,string>>(p=>{ bar.Value=Math.Max(0,Math.Min(100,p.Item1)); status.Text=p.Item2; });
+        Action<int,string> report=delegate(int n,string s) { progress.Report(Tuple.Create(n,s)); };
         try {
             await Task.Run(async delegate {
                 Directory.CreateDirectory(parent);
