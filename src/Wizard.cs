@@ -115,11 +115,11 @@ public class Wizard : Form {
             // Pulse moves between 0 and 1 on a sine wave. Only the 10-pixel border strips and two
             // buttons are repainted, not the whole form.
             InstallerSkin.Pulse=(float)((Math.Sin(Environment.TickCount/650.0)+1)*.5);
-            int e=(int)(10*SkinScale);
-            Invalidate(new Rectangle(0,0,Width,e));
-            Invalidate(new Rectangle(0,Height-e,Width,e));
-            Invalidate(new Rectangle(0,0,e,Height));
-            Invalidate(new Rectangle(Width-e,0,e,Height));
+            int strip=(int)(10*SkinScale);
+            Invalidate(new Rectangle(0,0,Width,strip));
+            Invalidate(new Rectangle(0,Height-strip,Width,strip));
+            Invalidate(new Rectangle(0,0,strip,Height));
+            Invalidate(new Rectangle(Width-strip,0,strip,Height));
             install.Invalidate(); browse.Invalidate();
         };
         glowTimer.Start();
